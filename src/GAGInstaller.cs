@@ -361,7 +361,8 @@ namespace CustomActions
 
             // Get registry version
             string strReg = GetRegistryValue(HKEY_LOCAL_MACHINE, strRegKey, strRegValue, "");
-            string strVar = Environment.GetEnvironmentVariable("PATH", EnvironmentVariableTarget.Machine);
+            // Where the machine environment is missing (Mono off Windows), the registry value stands in.
+            string strVar = Environment.GetEnvironmentVariable("PATH", EnvironmentVariableTarget.Machine) ?? strReg;
             string[] tabReg = strReg.Split(';');
             string[] tabVar = strVar.Split(';');
 
@@ -459,7 +460,27 @@ namespace CustomActions
             try
             {
                 InitFolders();
-                RegisterComponents();
+                if (!InstallAD())
+                {
+                    AddPath(m_strWelvidexCommonDir);
+                    AddPath(m_strBinDir);
+                    AddPath(m_strAutodeskCommonDir);
+                    AddPath(m_strAppDataDir);
+                    WriteLMRegistry();
+                    WriteCURegistry();
+                    WriteLicRegistry(true);
+                    SetupLicense();
+                    MakeDemoLicense();
+                    CreateFlexLMService();
+                    RegisterComponents();
+                    RegisterApplications();
+                    RenameListFolders();
+                    RenameSymbolFolders();
+                    CreateStartMenu();
+                    InstallAutoCADFiles();
+                    DeleteAutoFiles();
+                    OverrideAccessControl();
+                }
             }
             catch (System.Exception e)
             {
@@ -1541,7 +1562,7 @@ namespace CustomActions
                 {
                     uint iRegOpenedKey = 0;
                     int iResult = OpenRegistryKey(HKEY_LOCAL_MACHINE, strKey + @"Applications\", ref iRegOpenedKey);
-                    RegDeleteKey(iRegOpenedKey, strAppName);
+                    RegDeleteKeyRecursive(iRegOpenedKey, strAppName);
                     RegCloseKey(iRegOpenedKey);
                 }
             }
@@ -1680,7 +1701,7 @@ namespace CustomActions
                 string strUserName = strLocalPath.Substring(iLastIndexOfSlash2 + 1, iLastIndexOfSlash - iLastIndexOfSlash2 - 1);
 
                 // Very first delete the common application data
-                string strDataPath = strCommonApp + @"\Graitec\AdvanceConcrete\2010";
+                string strDataPath = strCommonApp + @"\Welvidex\AdvanceConcrete\2010";
                 RecursiveDeleteAll(strDataPath);
 
                 // When the roaming path does not contain the user name, the per-profile paths
@@ -1696,11 +1717,11 @@ namespace CustomActions
                 {
                     string strSuffix = strOne.Substring(strPathWithoutDocAndSettings.Length);
 
-                    string strMySourceDir = strRoaming + @"\Graitec\AdvanceConcrete\2010";
+                    string strMySourceDir = strRoaming + @"\Welvidex\AdvanceConcrete\2010";
                     string strTargetDir = strMySourceDir.Replace(strUserName, strSuffix);
                     RecursiveDeleteAll(strTargetDir);
 
-                    strMySourceDir = strLocalApp + @"\Graitec\AdvanceConcrete\2010";
+                    strMySourceDir = strLocalApp + @"\Welvidex\AdvanceConcrete\2010";
                     strTargetDir = strMySourceDir.Replace(strUserName, strSuffix);
                     RecursiveDeleteAll(strTargetDir);
                 }
@@ -1831,32 +1852,32 @@ namespace CustomActions
                 RemoveStartMenuEx("Advance Béton 2010");
                 RemoveStartMenuEx("Advance Beton 2010");
                 RemoveStartMenuEx("Advance Massivbau 2010");
+
+                // If other products are still registered, do not delete
+                string strValueAS = GetRegistryValue(HKEY_LOCAL_MACHINE, REG_HKLM_GRTCINSTALLS, "AdvanceSteel", "KeyNotFound");            if (strValueAS == "KeyNotFound")
+                {
+                    string strGainsbourg = Path.Combine(m_strProgramsMenuDir, WELVIDEX_STARTMENU);
+                    string[] tabDirs = Directory.GetDirectories(strGainsbourg);
+                    // Deletes the shared folder only when it holds no subfolders and exactly the three
+                    // .url files that CreateStartMenu puts there. Anything else a user or another
+                    // product left keeps it.
+                    if (tabDirs.GetLength(0) == 0)
+                    {
+                        string[] tabFiles = Directory.GetFiles(strGainsbourg);
+                        if (tabFiles.GetLength(0) == 3)
+                        {
+                            string[] tabFilesUrl = Directory.GetFiles(strGainsbourg, "*.url");
+                            if (tabFilesUrl.GetLength(0) == 3)
+                            {
+                                Directory.Delete(strGainsbourg, true);
+                            }
+                        }
+                    }
+                }
             }
             catch (System.Exception e)
             {
                 ShowError(e);
-            }
-
-            // If other products are still registered, do not delete
-            string strValueAS = GetRegistryValue(HKEY_LOCAL_MACHINE, REG_HKLM_GRTCINSTALLS, "AdvanceSteel", "KeyNotFound");            if (strValueAS == "KeyNotFound")
-            {
-                string strGainsbourg = Path.Combine(m_strProgramsMenuDir, WELVIDEX_STARTMENU);
-                string[] tabDirs = Directory.GetDirectories(strGainsbourg);
-                // Deletes the shared folder only when it holds no subfolders and exactly the three
-                // .url files that CreateStartMenu puts there. Anything else a user or another
-                // product left keeps it.
-                if (tabDirs.GetLength(0) == 0)
-                {
-                    string[] tabFiles = Directory.GetFiles(strGainsbourg);
-                    if (tabFiles.GetLength(0) == 3)
-                    {
-                        string[] tabFilesUrl = Directory.GetFiles(strGainsbourg, "*.url");
-                        if (tabFilesUrl.GetLength(0) == 3)
-                        {
-                            Directory.Delete(strGainsbourg, true);
-                        }
-                    }
-                }
             }
         }
 
@@ -1992,16 +2013,23 @@ namespace CustomActions
 
         /// <summary>
         /// The PATH entry is dropped only when the common folder holds no files; subfolders are not
-        /// counted. Directory.GetFiles throws if the folder does not exist, and the error reaches
-        /// the caller.
+        /// counted. When the folder does not exist, Directory.GetFiles throws, and the error is
+        /// caught here.
         /// </summary>
         private void DeletePathCommonFiles()
         {
-            // Delete only if directory is empty
-            string[] tabFiles = Directory.GetFiles(m_strWelvidexCommonDir);
-            if (tabFiles.Length == 0)
+            try
             {
-                DelPath(m_strWelvidexCommonDir);
+                // Delete only if directory is empty
+                string[] tabFiles = Directory.GetFiles(m_strWelvidexCommonDir);
+                if (tabFiles.Length == 0)
+                {
+                    DelPath(m_strWelvidexCommonDir);
+                }
+            }
+            catch (System.Exception e)
+            {
+                ShowError(e);
             }
         }
 
@@ -2014,9 +2042,9 @@ namespace CustomActions
         private void DelPath(string strRemove)
         {
             string strPaths = Environment.GetEnvironmentVariable("PATH", EnvironmentVariableTarget.Machine);
-            strPaths = strPaths.Replace(";" + strRemove, "");
             if (strPaths != null)
             {
+                strPaths = strPaths.Replace(";" + strRemove, "");
                 Environment.SetEnvironmentVariable("PATH", strPaths, EnvironmentVariableTarget.Machine);
             }
         }
@@ -2423,13 +2451,20 @@ namespace CustomActions
             LaunchApp(strFileGrDbReader, "/unregserver");
 
             // Process script.rgs in Driver
-            string[] tabRgsFile = Directory.GetFiles(m_strBinDir + @"RGS");
-
-            foreach (string strFile in tabRgsFile)
+            try
             {
-                strArg = "/s /u \"" + strFile + "\" MODULE=\"" + m_strBinDir + "\\\"";
-                LaunchApp(strReggrafrsgExe, strArg);
-                File.Delete(strFile);
+                string[] tabRgsFile = Directory.GetFiles(m_strBinDir + @"RGS");
+
+                foreach (string strFile in tabRgsFile)
+                {
+                    strArg = "/s /u \"" + strFile + "\" MODULE=\"" + m_strBinDir + "\\\"";
+                    LaunchApp(strReggrafrsgExe, strArg);
+                    File.Delete(strFile);
+                }
+            }
+            catch (System.Exception e)
+            {
+                ShowError(e);
             }
         }
 
