@@ -82,7 +82,7 @@ fi
 [ "$ACTION" != layout ] || exit 0
 
 export HOME="$DIR/home" MONO_REGISTRY_PATH="$DIR/registry" MONO_IOMAP=all
-mono "${SETUP_EXE:-$HERE/bin/Debug/net48/Setup.exe}" "$ACTION" "/targetDir=$DIR/target\\" \
+mono "$HERE/bin/Debug/net48/Setup.exe" "$ACTION" "/targetDir=$DIR/target\\" \
     "/commonAppDataDir=$DIR/data\\" "/commonFilesDir=$DIR/common\\" "/commonFilesx86Dir=$DIR/common86\\" \
     "/programFilesDir=$DIR/programs\\" "/winDir=$DIR/windows\\" "/sysDir=$DIR/system32\\" \
     "/programsMenuDir=$DIR/menu\\" "$@"

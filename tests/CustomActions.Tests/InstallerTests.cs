@@ -46,6 +46,8 @@ namespace CustomActions.Tests
                 Assert.True(Directory.Exists(machine.PathOf(DATA + "Symbol/Utilisateur")));
                 foreach (string strLink in new[] { "Aide/Autoformation.lnk", "Aide/Aide en ligne.lnk", "Aide/Nouveautés.lnk", "Lisez-moi.lnk", "Demande de licence.lnk" })
                     Assert.True(File.Exists(machine.PathOf(MENU + "Advance Béton 2010/" + strLink)), strLink);
+                Assert.Equal(machine.PathOf(@"common86\Welvidex\ACLicenseRequest.exe"),
+                    File.ReadAllText(machine.PathOf(MENU + "Advance Béton 2010/Demande de licence.lnk")).Trim());
                 Assert.Equal(3, Directory.GetFiles(machine.PathOf(MENU), "*.url").Length);
                 Assert.Contains("URL=http://", File.ReadAllText(machine.PathOf(MENU + "Contact.url")));
                 Assert.True(File.Exists(machine.PathOf("cad/Fonts/TALLAVANBelgiumSymbol.shx")));
