@@ -31,7 +31,6 @@
 #define HKEY_CURRENT_USER 0x80000001u
 #define HKEY_LOCAL_MACHINE 0x80000002u
 #define REG_SZ 1
-#define REG_EXPAND_SZ 2
 #define REG_DWORD 4
 
 typedef uint16_t wchar16;
@@ -504,7 +503,7 @@ int RegSetValueEx(uint32_t hKey, const wchar16 *strValueName, uint32_t uiReserve
 
     char *strText = NULL;
     const char *strType = NULL;
-    if (uiType == REG_SZ || uiType == REG_EXPAND_SZ)
+    if (uiType == REG_SZ)
     {
         size_t nChars = iSize >= 2 ? (size_t)iSize / 2 - 1 : 0;
         wchar16 *str = calloc(nChars + 1, sizeof(wchar16));
@@ -513,7 +512,7 @@ int RegSetValueEx(uint32_t hKey, const wchar16 *strValueName, uint32_t uiReserve
         free(str);
         strText = XmlEscape(strUtf8);
         free(strUtf8);
-        strType = uiType == REG_SZ ? "string" : "expand";
+        strType = "string";
     }
     else if (uiType == REG_DWORD && iSize >= 4 && lpData)
     {
@@ -567,12 +566,12 @@ int RegQueryValueEx(uint32_t hKey, const wchar16 *strValueName, uint32_t lpReser
     free(strName);
 
     int iResult = ERROR_FILE_NOT_FOUND;
-    if (pValue && (strcmp(pValue->strType, "string") == 0 || strcmp(pValue->strType, "expand") == 0))
+    if (pValue && strcmp(pValue->strType, "string") == 0)
     {
         char *strText = XmlUnescape(pValue->strText, strlen(pValue->strText));
         size_t nUnits = Utf8ToUtf16(strText, NULL);
         int iNeeded = (int)((nUnits + 1) * sizeof(wchar16));
-        if (puiType) *puiType = strcmp(pValue->strType, "string") == 0 ? REG_SZ : REG_EXPAND_SZ;
+        if (puiType) *puiType = REG_SZ;
         iResult = ERROR_SUCCESS;
         if (lpData && *piSize < iNeeded)
             iResult = ERROR_MORE_DATA;
@@ -641,14 +640,7 @@ int RegEnumKeyEx(uint32_t hKey, uint32_t uiIndex, wchar16 *lpstrName, int *piNam
 /* A key that still has subkeys is not deleted: ERROR_ACCESS_DENIED, as on Windows. */
 int RegDeleteKey(uint32_t hKey, const wchar16 *strSubKey)
 {
-    char *strDir = KeyDir(hKey);
-    if (strDir == NULL) return ERROR_INVALID_HANDLE;
-    free(strDir);
-    char *strPath = WideToUtf8(strSubKey);
-    int bEmpty = strspn(strPath, "\\") == strlen(strPath);
-    free(strPath);
-    if (bEmpty) return ERROR_ACCESS_DENIED;
-
+    char *strDir = NULL;
     int iResult = ResolveKey(hKey, strSubKey, 0, &strDir, NULL);
     if (iResult != ERROR_SUCCESS) return iResult;
 
