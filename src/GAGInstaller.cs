@@ -393,12 +393,12 @@ namespace CustomActions
                 // if the item starts with a percent (%WINDIR%\system32;)
                 if (strItem.StartsWith("%"))
                 {
-                    // simply copy it
-                    strNewReg += strItem + ";";
+                    // simply copy it, with the separator before it once an absolute entry is written
+                    strNewReg += strPath == "" ? ";" + strItem : strItem + ";";
                     // tabVar is read at the same index as tabReg. The expanded machine PATH must
                     // therefore split into at least as many entries as the raw registry value, or
                     // an IndexOutOfRangeException ends the method.
-                    strNewVar += tabVar[count] + ";";
+                    strNewVar += strPath == "" ? ";" + tabVar[count] : tabVar[count] + ";";
                 }
                 else  // the path is absolute
                 {

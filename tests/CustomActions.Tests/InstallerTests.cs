@@ -162,6 +162,20 @@ namespace CustomActions.Tests
         }
 
         [Fact]
+        public void AddPathKeepsTheSeparatorAfterAnAbsoluteEntry()
+        {
+            using (Machine machine = new Machine())
+            {
+                machine.Run("layout");
+                string strPath = @"C:\Java\bin;%SystemRoot%\system32;%SystemRoot%";
+                machine.SetValue("HKLM", ENVIRONMENT, "PATH", strPath);
+                machine.Run("install", "/host=AD");
+
+                Assert.Equal(machine.PathOf(@"common\Welvidex\") + ";" + strPath, machine.Value("HKLM", ENVIRONMENT, "PATH"));
+            }
+        }
+
+        [Fact]
         public void InstallWithNoChoiceIsUSForR16()
         {
             using (Machine machine = new Machine())
