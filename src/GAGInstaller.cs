@@ -44,6 +44,8 @@ namespace CustomActions
         [DllImport("advapi32.dll", CharSet = CharSet.Unicode)]
         static extern int RegDeleteKey(uint hKey, string strSubKey);
         [DllImport("advapi32.dll", CharSet = CharSet.Unicode)]
+        static extern int RegDeleteValue(uint hKey, string strValueName);
+        [DllImport("advapi32.dll", CharSet = CharSet.Unicode)]
         static extern int RegDeleteKeyEx(uint hKey, string strSubKey, uint uiSam, uint Reserved);
         [DllImport("advapi32.dll", CharSet = CharSet.Unicode)]
         static extern int RegEnumKeyEx(uint hKey, uint uiIndex, char[] lpstrName, ref int uiStrNameLen,
@@ -543,17 +545,20 @@ namespace CustomActions
                         index++;
                     }
                 }
+                Array.Resize(ref tabAcadPath, index);
 
                 foreach (string strAcadKey in tabAutoCadPath)
                 {
                     // Look for the Profiles default keys
                     string strProfileKey = strAcadKey + @"Profiles\";
                     Microsoft.Win32.RegistryKey rootKey = Registry.CurrentUser.OpenSubKey(strProfileKey);
+                    if (rootKey == null) continue;
                     string[] tabConfig = rootKey.GetSubKeyNames();
+                    rootKey.Close();
                     foreach (string strConfig in tabConfig)
                     {
                         string strConfigKey = @"HKEY_CURRENT_USER\" + strProfileKey + strConfig + @"\General";
-                        string strConfigDir = Registry.GetValue(strConfigKey, REGACADSUPPORT, "") as string;
+                        string strConfigDir = Registry.GetValue(strConfigKey, REGACADSUPPORT, null) as string;
                         if (strConfigDir == null)
                             strConfigDir = Registry.GetValue(strConfigKey, REGACLTSUPPORT, "") as string;
 
@@ -828,8 +833,8 @@ namespace CustomActions
         private int SetRegistryValue(UInt32 iRegOpenedKey, string strValueName, string strValue)
         {
             char[] ch = strValue.ToCharArray();
-            byte[] chBytes = new byte[System.Text.Encoding.Unicode.GetByteCount(ch) + 1];
-            chBytes = System.Text.Encoding.Unicode.GetBytes(ch);
+            byte[] chBytes = new byte[System.Text.Encoding.Unicode.GetByteCount(ch) + 2];
+            System.Text.Encoding.Unicode.GetBytes(ch, 0, ch.Length, chBytes, 0);
             return RegSetValueEx(iRegOpenedKey, strValueName, 0, REG_SZ, chBytes, (strValue.Length + 1) * 2);
         }
 
@@ -850,7 +855,9 @@ namespace CustomActions
             int iResult = OpenRegistryKey((uint)iKeyParent, strKeyName, ref iRegOpenedKey);
             if (iResult != 0) return iResult;
 
-            return SetRegistryValue(iRegOpenedKey, strValueName, strValue);
+            iResult = SetRegistryValue(iRegOpenedKey, strValueName, strValue);
+            RegCloseKey(iRegOpenedKey);
+            return iResult;
         }
 
         private int SetRegistryValue(UInt32 iKeyParent, string strKeyName, string strValueName, UInt32 uiValue)
@@ -860,7 +867,9 @@ namespace CustomActions
             int iResult = OpenRegistryKey((uint)iKeyParent, strKeyName, ref iRegOpenedKey);
             if (iResult != 0) return iResult;
 
-            return SetRegistryValue(iRegOpenedKey, strValueName, uiValue);
+            iResult = SetRegistryValue(iRegOpenedKey, strValueName, uiValue);
+            RegCloseKey(iRegOpenedKey);
+            return iResult;
         }
 
         private int CreateRegistryKey(UInt32 iKeyParent, string strKeyName, ref UInt32 iRegCreatedKey)
@@ -891,10 +900,15 @@ namespace CustomActions
             int iValueSize = 0;
             byte[] ValueValue = null;
             iResult = RegQueryValueEx(iRegOpenedKey, strValueName, 0, ref uiValueType, ValueValue, ref iValueSize);
-            if (iValueSize <= 2) return strDefaultValue;
+            if (iValueSize <= 2)
+            {
+                RegCloseKey(iRegOpenedKey);
+                return strDefaultValue;
+            }
 
             ValueValue = new byte[iValueSize];
             iResult = RegQueryValueEx(iRegOpenedKey, strValueName, 0, ref uiValueType, ValueValue, ref iValueSize);
+            RegCloseKey(iRegOpenedKey);
             if (iResult != 0 || iValueSize <= 2) return strDefaultValue;
 
             // For example, "AB" is stored as 6 bytes, and 4 bytes decode to "AB".
@@ -1501,6 +1515,7 @@ namespace CustomActions
                         // Creates the per-user Applications key first, because the open on the
                         // next line fails on a missing key.
                         int iResult = CreateRegistryKey(HKEY_CURRENT_USER, strAppsKey, ref iDummy);
+                        RegCloseKey(iDummy);
                         iResult = OpenRegistryKey(HKEY_CURRENT_USER, strAppsKey, ref iRegOpenedKey);
                         uint iRegApp = 0;
                         iResult = CreateRegistryKey(iRegOpenedKey, strAppName, ref iRegApp);
@@ -2002,7 +2017,7 @@ namespace CustomActions
                 uint iRegOpenedKey = 0;
 
                 int iResult = OpenRegistryKey(HKEY_LOCAL_MACHINE, REG_HKLM_GRTCINSTALLS, ref iRegOpenedKey);
-                RegDeleteKey(iRegOpenedKey, PRODUCT_NAME);
+                RegDeleteValue(iRegOpenedKey, PRODUCT_NAME);
                 RegCloseKey(iRegOpenedKey);
             }
             catch (System.Exception e)
@@ -2164,9 +2179,10 @@ namespace CustomActions
                 strArgGr = "/s \"" + strFile + "\" MODULE=\"" + strPathBin + "\\\"";
                 LaunchApp(m_strRegGrafRsgExe, strArgGr);
 
+                StreamReader sr = null;
                 try
                 {
-                    StreamReader sr = File.OpenText(strFile);
+                    sr = File.OpenText(strFile);
                     string strCls = null;
                     string strCls3264 = null;
                     string strDll = null;
@@ -2362,6 +2378,7 @@ namespace CustomActions
                 }
                 catch (System.Exception e)
                 {
+                    if (sr != null) sr.Close();
                     ShowError(e);
                 }
                 // Each script is deleted after use, even after a parse error, and the RGS folder
@@ -2440,10 +2457,10 @@ namespace CustomActions
 
             //Unregister all dlls
             string reggrafAssemblyExe = m_strBinDir + "regasm.exe";
-            string reggrafAssemblyArgs = "GRTCBMPtoWMF.dll /codebase /s /u ";
+            string reggrafAssemblyArgs = "\"" + m_strBinDir + "GRTCBMPtoWMF.dll\" /codebase /s /u ";
             LaunchApp(reggrafAssemblyExe, reggrafAssemblyArgs);
 
-            reggrafAssemblyArgs = "AdvanceRibbon10.dll /codebase /s /u";
+            reggrafAssemblyArgs = "\"" + m_strBinDir + "AdvanceRibbon10.dll\" /codebase /s /u";
             LaunchApp(reggrafAssemblyExe, reggrafAssemblyArgs);
 
             // Unregister Grdb

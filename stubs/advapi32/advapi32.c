@@ -668,6 +668,30 @@ int RegDeleteKey(uint32_t hKey, const wchar16 *strSubKey)
     return iResult;
 }
 
+int RegDeleteValue(uint32_t hKey, const wchar16 *strValueName)
+{
+    char *strDir = KeyDir(hKey);
+    if (strDir == NULL) return ERROR_INVALID_HANDLE;
+
+    Values values;
+    LoadValues(strDir, &values);
+    char *strName = WideToUtf8(strValueName);
+    Value *pValue = FindValue(&values, strName);
+    free(strName);
+    int iResult = ERROR_FILE_NOT_FOUND;
+    if (pValue)
+    {
+        Value removed = *pValue;
+        *pValue = values.tabValues[--values.nValues];
+        values.tabValues[values.nValues] = removed;
+        iResult = SaveValues(strDir, &values);
+        values.nValues++;
+    }
+    FreeValues(&values);
+    free(strDir);
+    return iResult;
+}
+
 int RegDeleteKeyEx(uint32_t hKey, const wchar16 *strSubKey, uint32_t uiSam, uint32_t uiReserved)
 {
     return RegDeleteKey(hKey, strSubKey);

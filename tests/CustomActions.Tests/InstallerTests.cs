@@ -16,6 +16,7 @@ namespace CustomActions.Tests
         private const string ENVIRONMENT = @"SYSTEM\CurrentControlSet\Control\Session Manager\Environment";
         private const string FLEXLM = @"Software\FLEXlm License Manager";
         private const string SERVICE = @"System\CurrentControlSet\Services\Welvidex License Server";
+        private const string INSTALLS = @"Software\Welvidex\InstalledPrograms";
         private const string CLASS1 = @"CLSID\{6F3A1C21-2B7D-4E55-9A1B-0C2D3E4F5A61}";
         private const string CLASS2 = @"CLSID\{6F3A1C22-2B7D-4E55-9A1B-0C2D3E4F5A61}";
         private const string DATA = @"data/Welvidex/AdvanceConcrete/2010/Support/";
@@ -77,7 +78,11 @@ namespace CustomActions.Tests
         {
             using (Machine machine = new Machine())
             {
+                // The shared list of installed products, left by another product.
+                machine.Run("layout");
+                Directory.CreateDirectory(machine.Key("HKLM", INSTALLS));
                 machine.Run("install", "/language=FR", "/acad=R17");
+                Assert.Equal("Installed", machine.Value("HKLM", INSTALLS, "AdvanceConcrete"));
                 machine.Run("uninstall");
 
                 Assert.False(machine.HasKey("HKLM", PRODUCT_KEY));
@@ -89,6 +94,7 @@ namespace CustomActions.Tests
                 Assert.False(Directory.Exists(machine.PathOf(MENU)));
                 Assert.False(Directory.Exists(machine.PathOf("target/Bin")));
                 Assert.False(machine.HasKey("HKCU", @"Software\Welvidex\Advance\Setup10"));
+                Assert.Null(machine.Value("HKLM", INSTALLS, "AdvanceConcrete"));
             }
         }
 
@@ -203,6 +209,21 @@ namespace CustomActions.Tests
                     Assert.Single(Regex.Matches(File.ReadAllText(machine.PathOf(strSupport + strFile)), "cadkon.shx").Cast<Match>());
                 Assert.StartsWith("*SOLID", File.ReadAllText(machine.PathOf(strSupport + "acad.pat")));
                 Assert.True(File.Exists(machine.PathOf(strSupport + "cadkon.shx")));
+            }
+        }
+
+        [Fact]
+        public void InstallCopiesTheCADFilesPastAProfileWithNoFolderNorUserProfiles()
+        {
+            using (Machine machine = new Machine())
+            {
+                machine.Run("layout");
+                machine.SetValue("HKLM", @"Software\Autodesk\AutoCAD\R17.0\ACAD-5001:40C", "ProductName", "AutoCAD");
+                machine.Run("install", "/language=CZ", "/acad=R17");
+
+                Assert.True(File.Exists(machine.PathOf("cad/Fonts/TALLAVANBelgiumSymbol.shx")));
+                Assert.True(File.Exists(machine.PathOf("cad/Fonts/TALLAVANDutchSymbol.shx")));
+                Assert.True(File.Exists(machine.PathOf("cad/UserDataCache/Support/cadkon.shx")));
             }
         }
 
