@@ -814,17 +814,17 @@ namespace CustomActions
         /// </summary>
         private int OpenRegistryKey(UInt32 iKeyParent, string strKeyName, ref UInt32 iRegOpenedKey)
         {
-            return RegOpenKeyEx((uint)iKeyParent, strKeyName, 0, KEY_ALL_ACCESS | KEY_WOW64_64KEY, ref iRegOpenedKey);
+            return RegOpenKeyEx(iKeyParent, strKeyName, 0, KEY_ALL_ACCESS | KEY_WOW64_64KEY, ref iRegOpenedKey);
         }
 
         private int OpenRegistryKey(UInt32 iKeyParent, string strKeyName, ref UInt32 iRegOpenedKey, uint uiOptions)
         {
-            return RegOpenKeyEx((uint)iKeyParent, strKeyName, 0, uiOptions, ref iRegOpenedKey);
+            return RegOpenKeyEx(iKeyParent, strKeyName, 0, uiOptions, ref iRegOpenedKey);
         }
 
         private int DeleteRegistryKey(UInt32 iKeyParent, string strSubKey)
         {
-            return RegDeleteKeyEx((uint)iKeyParent, strSubKey, KEY_ALL_ACCESS | KEY_WOW64_64KEY, 0);
+            return RegDeleteKeyEx(iKeyParent, strSubKey, KEY_ALL_ACCESS | KEY_WOW64_64KEY, 0);
         }
 
         /// <summary>
@@ -852,7 +852,7 @@ namespace CustomActions
         {
             uint iRegOpenedKey = 0;
 
-            int iResult = OpenRegistryKey((uint)iKeyParent, strKeyName, ref iRegOpenedKey);
+            int iResult = OpenRegistryKey(iKeyParent, strKeyName, ref iRegOpenedKey);
             if (iResult != 0) return iResult;
 
             iResult = SetRegistryValue(iRegOpenedKey, strValueName, strValue);
@@ -864,7 +864,7 @@ namespace CustomActions
         {
             uint iRegOpenedKey = 0;
 
-            int iResult = OpenRegistryKey((uint)iKeyParent, strKeyName, ref iRegOpenedKey);
+            int iResult = OpenRegistryKey(iKeyParent, strKeyName, ref iRegOpenedKey);
             if (iResult != 0) return iResult;
 
             iResult = SetRegistryValue(iRegOpenedKey, strValueName, uiValue);
@@ -876,7 +876,7 @@ namespace CustomActions
         {
             uint iRetVal = 0;
 
-            return RegCreateKeyEx((uint)iKeyParent, strKeyName, 0, null, 0, KEY_ALL_ACCESS | KEY_WOW64_64KEY, 0,
+            return RegCreateKeyEx(iKeyParent, strKeyName, 0, null, 0, KEY_ALL_ACCESS | KEY_WOW64_64KEY, 0,
                 ref iRegCreatedKey, ref iRetVal);
         }
 
@@ -884,7 +884,7 @@ namespace CustomActions
         {
             uint iRetVal = 0;
 
-            return RegCreateKeyEx((uint)iKeyParent, strKeyName, 0, null, 0, iOptions, 0,
+            return RegCreateKeyEx(iKeyParent, strKeyName, 0, null, 0, iOptions, 0,
                 ref iRegCreatedKey, ref iRetVal);
         }
 
