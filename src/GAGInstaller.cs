@@ -843,8 +843,7 @@ namespace CustomActions
         /// </summary>
         private int SetRegistryValue(UInt32 iRegOpenedKey, string strValueName, UInt32 uiValue)
         {
-            byte[] chBytes = new byte[4 + 1];
-            chBytes = BitConverter.GetBytes(uiValue);
+            byte[] chBytes = BitConverter.GetBytes(uiValue);
             return RegSetValueEx(iRegOpenedKey, strValueName, 0, REG_DWORD, chBytes, 4);
         }
 
@@ -1018,9 +1017,6 @@ namespace CustomActions
         {
             try
             {
-                uint iRegOpenedKey = 0;
-                uint iRegCreatedKey = 0;
-
                 uint iRegSoftware = 0;
                 uint iRegStartMenu = 0;
                 uint iRegAdvance = 0;
@@ -1101,15 +1097,13 @@ namespace CustomActions
                 // the key just created.
                 iResult = SetRegistryValue(HKEY_LOCAL_MACHINE, m_strAdvanceLMReg, "Language", LangID(Language()));
 
-                string strTargetDir = m_strTargetDir;
-                strTargetDir = strTargetDir.TrimEnd('\\');
+                string strTargetDir = m_strTargetDir.TrimEnd('\\');
                 // PATHBIN is stored without a trailing backslash because RegisterComponents
                 // appends "\Bin\" to it. For example, "C:\P\App\" is stored as "C:\P\App" and read
                 // back as "C:\P\App\Bin\".
                 iResult = SetRegistryValue(HKEY_LOCAL_MACHINE, m_strAdvanceLMReg, "PATHBIN", strTargetDir);
 
-                string strAppDataDir = m_strAppDataDir;
-                strAppDataDir = strAppDataDir.TrimEnd('\\');
+                string strAppDataDir = m_strAppDataDir.TrimEnd('\\');
                 iResult = SetRegistryValue(HKEY_LOCAL_MACHINE, m_strAdvanceLMReg, "PATHDATA", strAppDataDir);
             }
             catch (System.Exception e)
@@ -1706,7 +1700,7 @@ namespace CustomActions
             {
                 string strCommonApp = System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData);
                 string strLocalApp = System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData);
-                string strRoaming = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData);;
+                string strRoaming = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData);
                 string strLocalPath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.Personal);
 
                 int iLastIndexOfSlash = strLocalPath.LastIndexOf("\\");
@@ -1903,7 +1897,6 @@ namespace CustomActions
         {
             try
             {
-                string strAutorebar = AUTOREBAR_DLL;
                 string strResourceDLL = CADIHMUS_DLL;
 
                 string langue = Language();
@@ -1936,7 +1929,7 @@ namespace CustomActions
                 }
 
                 File.Delete(m_strBinDir + strResourceDLL);
-                File.Delete(m_strBinDir + strAutorebar);
+                File.Delete(m_strBinDir + AUTOREBAR_DLL);
             }
             catch (System.Exception e)
             {
