@@ -897,21 +897,21 @@ namespace CustomActions
 
             uint uiValueType = 0;
             int iValueSize = 0;
-            byte[] ValueValue = null;
-            iResult = RegQueryValueEx(iRegOpenedKey, strValueName, 0, ref uiValueType, ValueValue, ref iValueSize);
+            byte[] chBytes = null;
+            iResult = RegQueryValueEx(iRegOpenedKey, strValueName, 0, ref uiValueType, chBytes, ref iValueSize);
             if (iValueSize <= 2)
             {
                 RegCloseKey(iRegOpenedKey);
                 return strDefaultValue;
             }
 
-            ValueValue = new byte[iValueSize];
-            iResult = RegQueryValueEx(iRegOpenedKey, strValueName, 0, ref uiValueType, ValueValue, ref iValueSize);
+            chBytes = new byte[iValueSize];
+            iResult = RegQueryValueEx(iRegOpenedKey, strValueName, 0, ref uiValueType, chBytes, ref iValueSize);
             RegCloseKey(iRegOpenedKey);
             if (iResult != 0 || iValueSize <= 2) return strDefaultValue;
 
             // For example, "AB" is stored as 6 bytes, and 4 bytes decode to "AB".
-            return System.Text.Encoding.Unicode.GetString(ValueValue, 0, iValueSize - 2); //. Strip the terminating null
+            return System.Text.Encoding.Unicode.GetString(chBytes, 0, iValueSize - 2); //. Strip the terminating null
         }
 
         //. Enumerates the keys underneath the specified key.
@@ -1988,10 +1988,10 @@ namespace CustomActions
         /// </summary>
         private void RegisterEnabler()
         {
-            string iRegOpenedKey = GetRegistryValue(HKEY_LOCAL_MACHINE, m_strAdvanceLMReg + @"Applications\TALLAVANObjectEnabler\Loader", "MODULE", "");
-            if (File.Exists(iRegOpenedKey))
+            string strModule = GetRegistryValue(HKEY_LOCAL_MACHINE, m_strAdvanceLMReg + @"Applications\TALLAVANObjectEnabler\Loader", "MODULE", "");
+            if (File.Exists(strModule))
             {
-                RegisterApp(TALLAVAN_APPADVANCE, iRegOpenedKey, @"HKEY_LOCAL_MACHINE\" +
+                RegisterApp(TALLAVAN_APPADVANCE, strModule, @"HKEY_LOCAL_MACHINE\" +
                    m_strAdvanceLMReg + @"Applications\TALLAVANObjectEnabler", 0x01 + 0x04 + 0x08);
             }
         }
@@ -2177,7 +2177,7 @@ namespace CustomActions
                 {
                     sr = File.OpenText(strFile);
                     string strCls = null;
-                    string strCls3264 = null;
+                    string strClsDesc = null;
                     string strDll = null;
                     string strPrg = null;
                     string strInd = null;
@@ -2203,7 +2203,7 @@ namespace CustomActions
                                     b = strLine.IndexOf('\'', a + 1);
                                     if (b > a)
                                     {
-                                        strCls3264 = strLine.Substring(a + 1, b - a - 1);
+                                        strClsDesc = strLine.Substring(a + 1, b - a - 1);
                                     }
                                 }
                             }
@@ -2302,7 +2302,7 @@ namespace CustomActions
                                     uint iRegTypeLib = 0;
 
                                     CreateRegistryKey(iRegOpenedKey, strCls, ref iRegOpenClsid);
-                                    SetRegistryValue(iRegOpenClsid, "", strCls3264);
+                                    SetRegistryValue(iRegOpenClsid, "", strClsDesc);
                                     CreateRegistryKey(iRegOpenClsid, "ProgID", ref hKey);
                                     SetRegistryValue(hKey, "", strPrg);
                                     RegCloseKey(hKey);
