@@ -1863,7 +1863,8 @@ namespace CustomActions
                 RemoveStartMenuEx("Advance Massivbau 2010");
 
                 // If other products are still registered, do not delete
-                string strValueAS = GetRegistryValue(HKEY_LOCAL_MACHINE, REG_HKLM_GRTCINSTALLS, "AdvanceSteel", "KeyNotFound");            if (strValueAS == "KeyNotFound")
+                string strValueAS = GetRegistryValue(HKEY_LOCAL_MACHINE, REG_HKLM_GRTCINSTALLS, "AdvanceSteel", "KeyNotFound");
+                if (strValueAS == "KeyNotFound")
                 {
                     string strGainsbourg = Path.Combine(m_strProgramsMenuDir, WELVIDEX_STARTMENU);
                     string[] tabDirs = Directory.GetDirectories(strGainsbourg);
@@ -2190,7 +2191,7 @@ namespace CustomActions
                         // description between single quotes. For example, "ForceRemove {ABC} = s
                         // 'Foo Class'" gives "{ABC}" and "Foo Class". "a > 0" means a brace or
                         // quote in the first column is not taken.
-                        if (strLine.Contains("Force" + "Remove") == true)
+                        if (strLine.Contains("ForceRemove") == true)
                         {
                             int a = strLine.IndexOf('{');
                             int b = strLine.IndexOf('}');
