@@ -817,9 +817,9 @@ namespace CustomActions
             return RegOpenKeyEx(iKeyParent, strKeyName, 0, KEY_ALL_ACCESS | KEY_WOW64_64KEY, ref iRegOpenedKey);
         }
 
-        private int OpenRegistryKey(UInt32 iKeyParent, string strKeyName, ref UInt32 iRegOpenedKey, uint uiOptions)
+        private int OpenRegistryKey(UInt32 iKeyParent, string strKeyName, ref UInt32 iRegOpenedKey, uint uiSam)
         {
-            return RegOpenKeyEx(iKeyParent, strKeyName, 0, uiOptions, ref iRegOpenedKey);
+            return RegOpenKeyEx(iKeyParent, strKeyName, 0, uiSam, ref iRegOpenedKey);
         }
 
         private int DeleteRegistryKey(UInt32 iKeyParent, string strSubKey)
@@ -879,11 +879,11 @@ namespace CustomActions
                 ref iRegCreatedKey, ref iRetVal);
         }
 
-        private int CreateRegistryKey(UInt32 iKeyParent, string strKeyName, ref UInt32 iRegCreatedKey, uint iOptions)
+        private int CreateRegistryKey(UInt32 iKeyParent, string strKeyName, ref UInt32 iRegCreatedKey, uint uiSam)
         {
             uint iRetVal = 0;
 
-            return RegCreateKeyEx(iKeyParent, strKeyName, 0, null, 0, iOptions, 0,
+            return RegCreateKeyEx(iKeyParent, strKeyName, 0, null, 0, uiSam, 0,
                 ref iRegCreatedKey, ref iRetVal);
         }
 
