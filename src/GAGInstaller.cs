@@ -2158,7 +2158,7 @@ namespace CustomActions
             string strPathBin = GetRegistryValue(HKEY_LOCAL_MACHINE, m_strAdvanceLMReg, "PATHBIN", "") + "\\Bin\\";
             if (strPathBin == null) return;
 
-            string m_strRegGrafRsgExe = strPathBin + "regrgs.exe";
+            string strRegGrafRsgExe = strPathBin + "regrgs.exe";
             string strArgGr = null;
 
             string strFileGrDbReader = m_strWelvidexCommonDir + "GrDbReader.exe";
@@ -2171,7 +2171,7 @@ namespace CustomActions
             {
                 // The MODULE value is the Bin folder, which the scripts substitute for %MODULE%.
                 strArgGr = "/s \"" + strFile + "\" MODULE=\"" + strPathBin + "\\\"";
-                LaunchApp(m_strRegGrafRsgExe, strArgGr);
+                LaunchApp(strRegGrafRsgExe, strArgGr);
 
                 StreamReader sr = null;
                 try
